@@ -97,12 +97,4 @@ namespace ValheimPathfinder.Traps
             return Description + "\nFor " + targets + ".\n" + how;
         }
     }
-
-    internal class TrapParts
-    {
-        public Transform Static; // baseplate
-        public Transform Armed;  // jaw in the open, trigger raised
-        public Transform Sprung; // jaw closed, trigger down
-        public GameObject Stakes;
-    }
 }
