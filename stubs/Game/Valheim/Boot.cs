@@ -93,7 +93,7 @@ namespace ValheimStandIn
             var go = new GameObject(name);
             go.transform.SetParent(PrefabRoot.transform, false);
             go.layer = LayerMask.NameToLayer(layer);
-            go.AddComponent<ZNetView>();
+            go.AddComponent<ZNetView>().m_persistent = true;   // as the game's creatures, items and pieces are
             return go;
         }
 
@@ -171,20 +171,12 @@ namespace ValheimStandIn
             if (tameable) creature.AddComponent<Tameable>();
         }
 
-        static GameObject Static(string name, string layer)
-        {
-            var go = Prefab(name, layer);
-            go.GetComponent<ZNetView>().m_persistent = true;
-            return go;
-        }
-
-        static CapsuleCollider Capsule(GameObject go, float height, float radius)
+        static void Capsule(GameObject go, float height, float radius)
         {
             var col = go.AddComponent<CapsuleCollider>();
             col.height = height;
             col.radius = radius;
             col.center = new Vector3(0f, height / 2f, 0f);
-            return col;
         }
 
         static void Box(GameObject go, Vector3 size)
@@ -196,14 +188,14 @@ namespace ValheimStandIn
 
         static void MakeContent()
         {
-            Item("Wood", "Wood"); Item("LeatherScraps", "Leather scraps"); Item("Stone", "Stone"); Item("Resin", "Resin");
-            Item("Flint", "Flint"); Item("RoundLog", "Core wood"); Item("DeerHide", "Deer hide"); Item("Coal", "Coal");
-            Item("BoneFragments", "Bone fragments"); Item("Dandelion", "Dandelion"); Item("Thistle", "Thistle");
+            foreach (string name in "Wood Stone Resin Flint Coal Dandelion Thistle Barley Flax Hammer".Split(' ')) Item(name, name);
+            Item("LeatherScraps", "Leather scraps"); Item("RoundLog", "Core wood"); Item("DeerHide", "Deer hide");
+            Item("BoneFragments", "Bone fragments"); Item("RawMeat", "Boar meat"); Item("DeerMeat", "Deer meat");
+            Item("NeckTail", "Neck tail"); Item("WolfMeat", "Wolf meat"); Item("LoxMeat", "Lox meat"); Item("HareMeat", "Hare meat");
+            Item("WolfPelt", "Wolf pelt"); Item("LoxPelt", "Lox pelt"); Item("FishRaw", "Raw fish");
             Item("Mushroom", "Mushroom", 15f, 15f); Item("MushroomYellow", "Yellow mushroom", 10f, 30f); Item("MushroomBlue", "Blue mushroom", 10f, 25f);
             Item("Raspberry", "Raspberries", 7f, 20f); Item("Blueberries", "Blueberries", 8f, 25f); Item("Cloudberry", "Cloudberries", 13f, 40f);
-            Item("Carrot", "Carrot", 10f, 32f); Item("Honey", "Honey", 8f, 35f); Item("Barley", "Barley"); Item("Flax", "Flax");
-            Item("RawMeat", "Boar meat"); Item("DeerMeat", "Deer meat"); Item("NeckTail", "Neck tail"); Item("WolfMeat", "Wolf meat");
-            Item("LoxMeat", "Lox meat"); Item("HareMeat", "Hare meat"); Item("WolfPelt", "Wolf pelt"); Item("LoxPelt", "Lox pelt"); Item("FishRaw", "Raw fish");
+            Item("Carrot", "Carrot", 10f, 32f); Item("Honey", "Honey", 8f, 35f);
 
             var workbench = MakePiece("piece_workbench", "Workbench", "Crafting", null, ("Wood", 10));
             var station = workbench.AddComponent<CraftingStation>();
@@ -227,11 +219,10 @@ namespace ValheimStandIn
             table.transform.SetParent(PrefabRoot.transform, false);
             var pieces = table.AddComponent<PieceTable>();
             pieces.m_pieces.AddRange(new[] { workbench, wall, stakes });
-            Item("Hammer", "Hammer");
             s_items["Hammer"].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = pieces;
 
-            var deer = Creature<Character, AnimalAI>("Deer", 2f, 8f, 20f, 1.6f, "DeerMeat", "DeerHide");
-            var hare = Creature<Character, AnimalAI>("Hare", 2f, 7f, 10f, 0.5f, "HareMeat", "LeatherScraps");
+            Creature<Character, AnimalAI>("Deer", 2f, 8f, 20f, 1.6f, "DeerMeat", "DeerHide");
+            Creature<Character, AnimalAI>("Hare", 2f, 7f, 10f, 0.5f, "HareMeat", "LeatherScraps");
             var boar = Creature<Humanoid, MonsterAI>("Boar", 2f, 5f, 30f, 0.9f, "RawMeat", "LeatherScraps");
             Eats(boar, true, "Raspberry", "Blueberries", "Mushroom", "Carrot");
             var wolf = Creature<Humanoid, MonsterAI>("Wolf", 3f, 8f, 80f, 1.1f, "WolfMeat", "WolfPelt");
@@ -243,19 +234,19 @@ namespace ValheimStandIn
             var crow = Creature<Character, AnimalAI>("Crow", 5f, 8f, 5f, 0.3f, null, null);
             crow.GetComponent<Character>().m_flying = true;
 
-            var tree = Static("Beech1", "Default");
+            var tree = Prefab("Beech1", "Default");
             Capsule(tree, 12f, 0.4f);
             tree.AddComponent<TreeBase>();
-            var copper = Static("rock4_copper", "static_solid");
+            var copper = Prefab("rock4_copper", "static_solid");
             Box(copper, new Vector3(4f, 3f, 4f));
             copper.AddComponent<MineRock5>();
-            var tin = Static("MineRock_Tin", "static_solid");
+            var tin = Prefab("MineRock_Tin", "static_solid");
             tin.AddComponent<SphereCollider>().radius = 1.2f;
             tin.AddComponent<MineRock>();
-            var rock = Static("Rock_3", "static_solid");
+            var rock = Prefab("Rock_3", "static_solid");
             Box(rock, new Vector3(2f, 1.5f, 2f));
             rock.AddComponent<Destructible>();
-            var stump = Static("stubbe", "Default");
+            var stump = Prefab("stubbe", "Default");
             Capsule(stump, 1f, 0.5f);
             stump.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
 

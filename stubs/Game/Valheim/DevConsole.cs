@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -13,31 +12,31 @@ namespace ValheimStandIn
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        static readonly (string name, string usage, string help, Action<string[]> run)[] s_commands =
+        static readonly (string usage, string help, Action<string[]> run)[] s_commands =
         {
-            ("help", "help", "lists the commands, the mod's included", a => Help()),
-            ("devcommands", "devcommands", "allows cheat commands", a => Say("Dev commands: " + (Terminal.m_cheat = !Terminal.m_cheat))),
-            ("spawn", "spawn PREFAB [X Z]", "a creature, item or object at the player, or on the ground at X Z", Spawn),
-            ("goto", "goto X Z", "moves the player onto the ground there", Goto),
-            ("pos", "pos", "the player's position, the ground's height and its paint", a => Pos()),
-            ("wait", "wait S", "runs the game for S seconds of frames", a => { GameWorld.Step(F(a, 0)); Say("Waited " + Num(F(a, 0)) + " s, " + Clock()); }),
-            ("skiptime", "skiptime S", "moves world time on by S seconds", a => SetTime(ZNet.instance.GetTimeSeconds() + F(a, 0))),
-            ("tod", "tod F", "moves world time on to the next day fraction F", Tod),
-            ("env", "env NAME", "sets the weather (Rain is wet, Clear is dry)", Env),
-            ("raiseskill", "raiseskill NAME N", "raises a skill by N levels", RaiseSkill),
-            ("give", "give ITEM [N]", "puts items into the inventory", Give),
-            ("drop", "drop ITEM", "drops one item onto the ground ahead", Drop),
-            ("inventory", "inventory", "lists the inventory", a => ListInventory()),
-            ("look", "look X Y Z", "aims the camera and eye at a point", Look),
-            ("key", "key K[+K]", "presses keys for one frame (Mouse1, LeftShift+Mouse1)", Key),
-            ("hover", "hover", "the hover text of what the aim hits", a => Hover()),
-            ("use", "use", "interacts with what the aim hits", a => Use(false)),
-            ("hold", "hold", "hold-interacts with what the aim hits", a => Use(true)),
-            ("useitem", "useitem ITEM", "uses an item from the inventory on what the aim hits", UseItem),
-            ("build", "build [PIECE]", "lists the hammer's pieces, or selects one (place mode)", Build),
-            ("place", "place", "places the selected piece where the aim meets the ground, paying its cost", a => Place()),
-            ("nearby", "nearby [R]", "the objects within R m (default 10) with their child objects", Nearby),
-            ("quit", "quit", "ends the game", a => { }),
+            ("help", "lists the commands, the mod's included", a => Help()),
+            ("devcommands", "allows cheat commands", a => Say("Dev commands: " + (Terminal.m_cheat = !Terminal.m_cheat))),
+            ("spawn PREFAB [X Z]", "a creature, item or object at the player, or on the ground at X Z", Spawn),
+            ("goto X Z", "moves the player onto the ground there", Goto),
+            ("pos", "the player's position, the ground's height and its paint", a => Pos()),
+            ("wait S", "runs the game for S seconds of frames", a => { GameWorld.Step(F(a, 0)); Say("Waited " + Num(F(a, 0)) + " s, " + Clock()); }),
+            ("skiptime S", "moves world time on by S seconds", a => SetTime(ZNet.instance.GetTimeSeconds() + F(a, 0))),
+            ("tod F", "moves world time on to the next day fraction F", Tod),
+            ("env NAME", "sets the weather (Rain is wet, Clear is dry)", Env),
+            ("raiseskill NAME N", "raises a skill by N levels", RaiseSkill),
+            ("give ITEM [N]", "puts items into the inventory", Give),
+            ("drop ITEM", "drops one item onto the ground ahead", Drop),
+            ("inventory", "lists the inventory", a => ListInventory()),
+            ("look X Y Z", "aims the camera and eye at a point", Look),
+            ("key K[+K]", "presses keys for one frame (Mouse1, LeftShift+Mouse1)", Key),
+            ("hover", "the hover text of what the aim hits", a => Hover()),
+            ("use", "interacts with what the aim hits", a => Use(false)),
+            ("hold", "hold-interacts with what the aim hits", a => Use(true)),
+            ("useitem ITEM", "uses an item from the inventory on what the aim hits", UseItem),
+            ("build [PIECE]", "lists the hammer's pieces, or selects one (place mode)", Build),
+            ("place", "places the selected piece where the aim meets the ground, paying its cost; leaves place mode", a => Place()),
+            ("nearby [R]", "the objects within R m (default 10) with their child objects", Nearby),
+            ("quit", "ends the game", a => { }),
         };
 
         /// <summary>Runs one console line; false when the line is quit.</summary>
@@ -49,7 +48,7 @@ namespace ValheimStandIn
             if (name == "quit") return false;
             foreach (var cmd in s_commands)
             {
-                if (cmd.name != name) continue;
+                if (cmd.usage.Split(' ')[0] != name) continue;
                 try { cmd.run(words.Skip(1).ToArray()); }
                 catch (ArgumentException e) { Say(e.Message + ". Usage: " + cmd.usage); }
                 return true;
@@ -82,13 +81,6 @@ namespace ValheimStandIn
                 Say("  " + pair.Key.PadRight(20) + pair.Value.Description + (pair.Value.IsCheat ? " (cheat)" : ""));
         }
 
-        static GameObject FindPrefab(string name)
-        {
-            GameObject prefab = ZNetScene.instance.GetPrefab(name);
-            if (!prefab) prefab = ObjectDB.instance.GetItemPrefab(name);
-            return prefab;
-        }
-
         static Vector3 Ahead(float metres)
         {
             Vector3 p = Me.transform.position + Me.transform.forward * metres;
@@ -97,7 +89,7 @@ namespace ValheimStandIn
 
         static void Spawn(string[] a)
         {
-            GameObject prefab = FindPrefab(Arg(a, 0));
+            GameObject prefab = ZNetScene.instance.GetPrefab(Arg(a, 0)) ?? ObjectDB.instance.GetItemPrefab(a[0]);
             if (!prefab) { Say("Unknown prefab: " + a[0]); return; }
             Vector3 pos = a.Length >= 3 ? GameWorld.OnGround(F(a, 1), F(a, 2)) : Ahead(2f);
             GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
@@ -215,20 +207,12 @@ namespace ValheimStandIn
             return ok;
         }
 
-        static T InParents<T>(Component start) where T : class
-        {
-            for (Transform t = start.transform; t; t = t.parent)
-                foreach (MonoBehaviour mb in t.GetComponentsInChildren<MonoBehaviour>(true))
-                    if (mb.gameObject == t.gameObject && mb is T found) return found;
-            return null;
-        }
-
         static T Target<T>(out string what) where T : class
         {
             what = null;
             if (!Aimed(out RaycastHit hit)) { Say("Nothing there"); return null; }
             what = hit.collider.transform.root.name + " (" + Num(hit.distance) + " m)";
-            T found = InParents<T>(hit.collider);
+            T found = hit.collider.GetComponentInParent<T>();
             if (found == null) Say("Looking at " + what + ": nothing to " + (typeof(T) == typeof(Hoverable) ? "read" : "use"));
             return found;
         }
@@ -254,20 +238,14 @@ namespace ValheimStandIn
             if (i != null && !i.UseItem(Me, item)) Say("Nothing happens (" + what + ")");
         }
 
-        static PieceTable Hammer()
-        {
-            GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
-            return hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
-        }
-
-        static string CostText(Piece p) => string.Join(", ", p.m_resources.Select(r => Utils.GetPrefabName(r.m_resItem.gameObject) + " x" + r.m_amount));
-
         static string Describe(Piece p) => Utils.GetPrefabName(p.gameObject) + " \"" + Localization.instance.Localize(p.m_name) + "\": "
-            + CostText(p) + (p.m_craftingStation ? "; station " + p.m_craftingStation.m_name : "");
+            + string.Join(", ", p.m_resources.Select(r => Utils.GetPrefabName(r.m_resItem.gameObject) + " x" + r.m_amount))
+            + (p.m_craftingStation ? "; station " + p.m_craftingStation.m_name : "");
 
         static void Build(string[] a)
         {
-            PieceTable table = Hammer();
+            GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
+            PieceTable table = hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
             var pieces = table ? table.m_pieces.Where(go => go).Select(go => go.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
             if (a.Length == 0)
             {
@@ -308,7 +286,8 @@ namespace ValheimStandIn
             Quaternion rot = face.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(face.normalized, Vector3.up) : Quaternion.identity;
             GameObject placed = Object.Instantiate(piece.gameObject, hit.point, rot);
             placed.GetComponent<Piece>().SetCreator(Me.GetPlayerID());
-            Say("Placed " + Localization.instance.Localize(piece.m_name) + " at " + V(hit.point));
+            Me.SetSelectedPiece(null);   // the hammer is put away: marking and the other keys work again
+            Say("Placed " + Localization.instance.Localize(piece.m_name) + " at " + V(hit.point) + "; place mode off");
         }
 
         static void Nearby(string[] a)
@@ -325,24 +304,15 @@ namespace ValheimStandIn
             if (found.Count == 0) { Say("Nothing within " + Num(range) + " m"); return; }
             foreach (GameObject go in found)
             {
-                var line = new StringBuilder(go.name + " " + V(go.transform.position) + " " + Num(Vector3.Distance(go.transform.position, me)) + " m");
-                Hoverable h = InParents<Hoverable>(go.transform);
-                string text = h != null ? Localization.instance.Localize(h.GetHoverText()) : "";
-                if (text.Length > 0) line.Append(" \"" + text.Replace("\n", " | ") + "\"");
-                Say(line.ToString());
-                for (int i = 0; i < go.transform.childCount; i++)
-                {
-                    Transform child = go.transform.GetChild(i);
-                    var sub = new StringBuilder("  - " + Part(child));
-                    if (child.childCount > 0)
-                    {
-                        sub.Append(": ");
-                        for (int j = 0; j < child.childCount; j++) sub.Append((j > 0 ? ", " : "") + Part(child.GetChild(j)));
-                    }
-                    Say(sub.ToString());
-                }
+                string text = go.GetComponent<Hoverable>()?.GetHoverText() ?? "";
+                Say(go.name + " " + V(go.transform.position) + " " + Num(Vector3.Distance(go.transform.position, me)) + " m"
+                    + (text.Length > 0 ? " \"" + Localization.instance.Localize(text).Replace("\n", " | ") + "\"" : ""));
+                foreach (Transform child in Children(go.transform))
+                    Say("  - " + Part(child) + (child.childCount > 0 ? ": " + string.Join(", ", Children(child).Select(Part)) : ""));
             }
         }
+
+        static IEnumerable<Transform> Children(Transform t) => Enumerable.Range(0, t.childCount).Select(t.GetChild);
 
         static string Part(Transform t)
         {
