@@ -11,12 +11,12 @@ namespace UnityEngine
     public class Object
     {
         internal bool m_destroyed, m_dying;
-        internal string m_name = "";
+        internal string m_objectName = "";
 
         public string name
         {
-            get => this is Component c ? c.gameObject.m_name : m_name;
-            set { if (this is Component c) c.gameObject.m_name = value; else m_name = value; }
+            get => this is Component c ? c.gameObject.m_objectName : m_objectName;
+            set { if (this is Component c) c.gameObject.m_objectName = value; else m_objectName = value; }
         }
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override bool Equals(object o) => ReferenceEquals(this, o) || (o == null && m_destroyed);
@@ -46,14 +46,14 @@ namespace UnityEngine
             if (src is null)
             {
                 Object o = (Object)original.MemberwiseClone();
-                o.m_name = original.m_name + "(Clone)";
+                o.m_objectName = original.m_objectName + "(Clone)";
                 return (T)o;
             }
             var map = new Dictionary<Object, Object>();
             GameObject root = CopyTree(src, map);
             foreach (var kv in map.ToList())
                 if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map, 0);
-            root.m_name = src.m_name + "(Clone)";
+            root.m_objectName = src.m_objectName + "(Clone)";
             Transform t = root.transform;
             if (!(parent is null)) { t.m_parent = parent; parent.m_children.Add(t); }
             if (place) { t.position = pos; t.rotation = rot; }
@@ -64,7 +64,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject s, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(s.m_name) { layer = s.layer, m_active = s.m_active };
+            var g = new GameObject(s.m_objectName) { layer = s.layer, m_active = s.m_active };
             Transform st = s.transform, t = g.transform;
             map[s] = g;
             map[st] = t;
@@ -172,7 +172,7 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
-            m_name = name;
+            m_objectName = name;
             transform = new Transform();
             Attach(transform);
             Engine.s_objects.Add(this);
