@@ -35,7 +35,7 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         public static Shader Find(string name)
         {
-            if (!s_shaders.TryGetValue(name, out Shader s)) s_shaders[name] = s = new Shader { m_name = name };
+            if (!s_shaders.TryGetValue(name, out Shader s)) s_shaders[name] = s = new Shader { m_objectName = name };
             return s;
         }
     }
@@ -44,8 +44,8 @@ namespace UnityEngine
     {
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Material(Shader shader) { this.shader = shader; m_name = shader?.name ?? ""; }
-        public Material(Material source) { m_name = source.m_name; shader = source.shader; color = source.color; }
+        public Material(Shader shader) { this.shader = shader; m_objectName = shader?.name ?? ""; }
+        public Material(Material source) { m_objectName = source.m_objectName; shader = source.shader; color = source.color; }
     }
 
     public class Texture : Object

@@ -23,7 +23,7 @@ namespace UnityEngine
         {
             Transform t = this;
             foreach (string part in n.Split('/'))
-                if ((t = t.m_children.FirstOrDefault(c => c.m_go.m_name == part)) is null) return null;
+                if ((t = t.m_children.FirstOrDefault(c => c.m_go.m_objectName == part)) is null) return null;
             return t;
         }
 
