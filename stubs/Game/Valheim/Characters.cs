@@ -166,7 +166,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public Skills m_skills = new Skills();
     public Transform m_eye;
-    private readonly HashSet<string> m_seenTutorials = new HashSet<string>();
+    public readonly HashSet<string> m_seenTutorials = new HashSet<string>();
     private Piece m_selectedPiece;
 
     protected override void OnAwake()
