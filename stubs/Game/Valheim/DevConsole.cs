@@ -305,7 +305,8 @@ namespace ValheimStandIn
             foreach (GameObject go in found)
             {
                 string text = go.GetComponent<Hoverable>()?.GetHoverText() ?? "";
-                Say(go.name + " " + V(go.transform.position) + " " + Num(Vector3.Distance(go.transform.position, me)) + " m"
+                ItemDrop item = go.GetComponent<ItemDrop>();
+                Say(go.name + (item ? " x" + item.m_itemData.m_stack : "") + " " + V(go.transform.position) + " " + Num(Vector3.Distance(go.transform.position, me)) + " m"
                     + (text.Length > 0 ? " \"" + Localization.instance.Localize(text).Replace("\n", " | ") + "\"" : ""));
                 foreach (Transform child in Children(go.transform))
                     Say("  - " + Part(child) + (child.childCount > 0 ? ": " + string.Join(", ", Children(child).Select(Part)) : ""));
