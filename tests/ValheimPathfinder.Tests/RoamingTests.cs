@@ -173,12 +173,12 @@ namespace ValheimPathfinder.Tests
                 TestWorld.Run("tod 0.21", "wait 1");
                 foreach (ZDO zdo in zdos)
                 {
-                    Near(Water, zdo.GetVec3("pf_poiWater", Vector3.zero));
+                    Near(Water, zdo.GetVec3("pf_poiWater".GetStableHashCode(), Vector3.zero));
                     // Stands for a search made on another day: the stored answer is trusted.
-                    zdo.Set("pf_poiWater", new Vector3(12f, 33f, -7f));
+                    zdo.Set("pf_poiWater".GetStableHashCode(), new Vector3(12f, 33f, -7f));
                 }
                 // The second was stored for another cell, so its points are searched again.
-                zdos[1].Set("pf_poiCell", zdos[1].GetInt("pf_poiCell") + 1);
+                zdos[1].Set("pf_poiCell".GetStableHashCode(), zdos[1].GetInt("pf_poiCell".GetStableHashCode()) + 1);
 
                 TestWorld.Run("goto 0 400", "wait 0.2", "goto 0 0", "wait 0.2");
                 Character[] again = zdos.Select(z => ZNetScene.instance.FindInstance(z).GetComponent<Character>()).ToArray();

@@ -42,8 +42,8 @@ namespace ValheimPathfinder.Tests
         {
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), At(x, z), Quaternion.identity);
             ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
-            zdo.Set("pf_skill", skill);
-            zdo.Set("pf_bait", bait);
+            zdo.Set("pf_skill".GetStableHashCode(), skill);
+            zdo.Set("pf_bait".GetStableHashCode(), bait);
             return go.GetComponent<HuntingTrap>();
         }
 

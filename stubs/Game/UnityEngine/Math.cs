@@ -249,7 +249,6 @@ namespace UnityEngine
         public Vector3 origin { get; set; }
         public Vector3 direction { get => m_dir; set => m_dir = value.normalized; }
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; m_dir = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + m_dir * distance;
     }
 
     public struct Rect

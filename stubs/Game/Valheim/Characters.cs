@@ -79,7 +79,6 @@ public class Character : MonoBehaviour
         m_moveDir = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.zero;
     }
 
-    public void SetRun(bool run) { m_run = run; }
 
     public bool MoveTo(Vector3 target, float dt, bool run)
     {
@@ -104,7 +103,6 @@ public class Character : MonoBehaviour
     public bool IsFlying() => m_flying;
     public bool InInterior() => false;
     public Vector3 GetVelocity() => m_velocity;
-    public float GetHealth() => m_hp;
     public float GetMaxHealth() => m_health;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public ZDOID GetZDOID() { ZDO zdo = Zdo(); return zdo != null ? zdo.m_uid : ZDOID.None; }

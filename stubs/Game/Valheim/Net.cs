@@ -15,7 +15,6 @@ public class ZNet : MonoBehaviour
     public System.DateTime GetTime() => new System.DateTime((long)(m_netTime * 1e7));
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double t) { m_netTime = t; }
-    public long GetUID() => LocalUid;
 }
 
 public struct ZDOID : System.IEquatable<ZDOID>
@@ -47,7 +46,6 @@ public class ZDO
     private Quaternion m_rotation = Quaternion.identity;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) { m_owner = uid; }
     public bool IsOwner() => m_owner == ZNet.LocalUid;
     public Vector3 GetPosition() => m_position;
@@ -75,13 +73,7 @@ public class ZDO
     }
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
 
-    public string GetString(string name, string defaultValue = "") => GetString(H(name), defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(H(name), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(H(name), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(H(name), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(H(name), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(H(name), defaultValue);
-    public bool GetVec3(string name, out Vector3 value) => GetVec3(H(name), out value);
     public ZDOID GetZDOID(string name) => GetZDOID(H(name));
 
     public void Set(int hash, string value) { m_values[hash] = value; }
@@ -92,12 +84,7 @@ public class ZDO
     public void Set(int hash, Vector3 value) { m_values[hash] = value; }
     public void Set(int hash, ZDOID value) { m_values[hash] = value; }
 
-    public void Set(string name, string value) { Set(H(name), value); }
-    public void Set(string name, long value) { Set(H(name), value); }
     public void Set(string name, bool value) { Set(H(name), value); }
-    public void Set(string name, int value, bool okForNotOwner = false) { Set(H(name), value); }
-    public void Set(string name, float value) { Set(H(name), value); }
-    public void Set(string name, Vector3 value) { Set(H(name), value); }
     public void Set(string name, ZDOID value) { Set(H(name), value); }
 }
 
@@ -175,7 +162,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, System.Action<long> f) { m_functions[name] = f; }
     public void Register<T>(string name, System.Action<long, T> f) { m_functions[name] = f; }
-    public void Register<T, U>(string name, System.Action<long, T, U> f) { m_functions[name] = f; }
     public void Register<T, U, V>(string name, System.Action<long, T, U, V> f) { m_functions[name] = f; }
 
     // One peer: the call reaches this view's own handler at once, sent by the local peer.
@@ -194,7 +180,6 @@ public class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void Register(string name, System.Action<long> f) { m_functions[name] = f; }
     public void Register<T>(string name, System.Action<long, T> f) { m_functions[name] = f; }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

@@ -46,9 +46,6 @@ public class Localization
         ["KEY_Attack"] = "Mouse0", ["piece_toolbar_misc"] = "Misc",
     };
 
-    // Glue: lets the world (or a library) add the words it brings.
-    public void AddWord(string key, string value) { m_words[key] = value; }
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;
