@@ -41,6 +41,8 @@ internal class ClueObject : MonoBehaviour, Hoverable, Interactable
         m_species = Species.Get(m_nview.GetZDO().GetString(s_species));
         Build();
         Refresh();
+        // A clue that is visible when it appears is seen too, not only one that turns visible later.
+        if (m_visible) { RavenTips.ClueSeen(m_kind, transform.position); }
     }
 
     private void Update()

@@ -16,6 +16,7 @@ namespace ValheimPathfinder.Roaming
         /// repeated.
         /// </summary>
         private static readonly Dictionary<string, Vector3> s_cache = new Dictionary<string, Vector3>();
+        private static WorldGenerator s_cacheFor;   // the world generator the cache was filled from
 
         private static float WaterLevel
         {
@@ -127,6 +128,8 @@ namespace ValheimPathfinder.Roaming
         {
             // Centres at x 9.6 and 10.4 share the key 10.
             string key = kind + ":" + Mathf.RoundToInt(centre.x) + ":" + Mathf.RoundToInt(centre.z);
+            // Another world was loaded: its answers start over.
+            if (s_cacheFor != WorldGenerator.instance) { s_cache.Clear(); s_cacheFor = WorldGenerator.instance; }
             if (!s_cache.TryGetValue(key, out Vector3 hit))
             {
                 hit = compute();

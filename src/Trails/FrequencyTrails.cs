@@ -20,6 +20,7 @@ namespace ValheimPathfinder.Trails
 
         private static readonly Dictionary<long, Cell> s_cells = new Dictionary<long, Cell>();
         private static double s_nextPrune;
+        private static ZNet s_cellsFor;   // the ZNet (the world) the cells were counted in
 
         /// <summary>
         /// Cells are at least 0.5 m wide. Size 2 at x 5, z -1 gives cell (2, -1). Y is cast to uint
@@ -35,6 +36,8 @@ namespace ValheimPathfinder.Trails
         public static void Step(Vector3 pos)
         {
             if (!PfConfig.TrailsEnabled.Value || !ZNet.instance) return;
+            // Another world was loaded: its cells and its clock start over.
+            if (s_cellsFor != ZNet.instance) { s_cells.Clear(); s_nextPrune = 0.0; s_cellsFor = ZNet.instance; }
 
             double now = GameTime.NowSeconds;
             double decay = PfConfig.TrailDecayDays.Value * GameTime.DayLength;

@@ -116,7 +116,7 @@ namespace ValheimPathfinder.Traps
 
             // Keep the holding state honest when the timer runs out, so the release
             // doesn't wait for someone to open the hover text.
-            if (m_nview.IsOwner() && !m_def.Lethal && !m_nview.GetZDO().GetZDOID(s_victim).IsNone() && !IsHolding())
+            if (m_nview.IsOwner() && m_def != null && !m_def.Lethal && !m_nview.GetZDO().GetZDOID(s_victim).IsNone() && !IsHolding())
                 m_nview.GetZDO().Set(s_victim, ZDOID.None);
         }
 

@@ -152,7 +152,7 @@ internal static class TrapModels
     {
         // the two posts
         Cyl(p.Static, new Vector3(-0.7f, 0.5f, 0f), 0.05f, 1f, DarkWood);
-        Cyl(p.Static, new Vector3(0.7f, 0.5f, -0.6f), 0.05f, 1f, DarkWood);
+        Cyl(p.Static, new Vector3(0.7f, 0.5f, 0f), 0.05f, 1f, DarkWood);
         // the tripwire and the spear held ready
         Cyl(p.Armed, new Vector3(0f, 0.15f, 0f), 0.006f, 1.4f, Rope, new Vector3(0f, 0f, 90f));
         Spear(p.Armed, new Vector3(-0.7f, 0.6f, -0.4f), Vector3.zero);

@@ -212,6 +212,27 @@ namespace ValheimPathfinder.Tests
         }
 
         [Fact]
+        public void AnotherWorldLoadedInTheSameSessionIsSearchedAfresh()
+        {
+            TestWorld.Boot();
+            WorldGenerator first = WorldGenerator.instance;
+            Vector3 centre = new Vector3(0f, 33f, 0f);
+            Near(Water, PoiFinder.FindWater(centre, 90f), 0.05f);
+            try
+            {
+                // The next world's sea lies 10 m lower, below its lake's floor: no shore within reach.
+                new WorldGenerator();
+                ZoneSystem.instance.m_waterLevel = 20f;
+                Assert.Equal(Vector3.zero, PoiFinder.FindWater(centre, 90f));
+            }
+            finally
+            {
+                WorldGenerator.instance = first;
+                ZoneSystem.instance.m_waterLevel = 30f;
+            }
+        }
+
+        [Fact]
         public void TheRoutinesLessonWaitsForThreeStudiedCluesAndTheMorning()
         {
             Start(12);

@@ -84,9 +84,11 @@ namespace ValheimPathfinder.Tests
         }
 
         [Fact]
-        public void RefusedCellIsNotTriedAgain()
+        public void RefusedCellIsNotTriedAgainUntilAnotherWorldIsLoaded()
         {
             TestWorld.Run("goto 200 -230");
+            ZNet first = ZNet.instance;
+            ZNet next = null;
             try
             {
                 PfConfig.StepsToPath.Value = 1;
@@ -98,9 +100,18 @@ namespace ValheimPathfinder.Tests
                 Skip(PfConfig.MinSecondsBetweenVisits.Value + 1);
                 FrequencyTrails.Step(p);
                 Assert.Equal("none", Paint(p));
+
+                // The next world in the same session, its clock behind the first one's: the same
+                // spot is walked there and counts afresh.
+                next = new GameObject("_ZNet").AddComponent<ZNet>();
+                next.SetNetTime(first.GetTimeSeconds() - 1000.0);
+                FrequencyTrails.Step(p);
+                Assert.Equal("dirt", Paint(p));
             }
             finally
             {
+                ZNet.instance = first;
+                if (next) { Object.DestroyImmediate(next.gameObject); }
                 PfConfig.StepsToPath.Value = 5;
             }
         }

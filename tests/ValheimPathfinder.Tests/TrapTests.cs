@@ -143,6 +143,19 @@ namespace ValheimPathfinder.Tests
         }
 
         [Fact]
+        public void APlacedTrapOfAnUnknownDefinitionRunsQuietly()
+        {
+            HuntingTrap template = ZNetScene.instance.GetPrefab("pf_trap_snare").GetComponent<HuntingTrap>();
+            template.m_definition = "pf_trap_gone";
+            HuntingTrap trap;
+            try { trap = Trap("pf_trap_snare", 205, 200, 0f); }
+            finally { template.m_definition = "pf_trap_snare"; }
+            Assert.Null(trap.Definition);
+            Assert.DoesNotContain("Exception", TestWorld.Run("wait 2"));
+            Assert.Equal("", trap.GetHoverText());
+        }
+
+        [Fact]
         public void ReleaseFreesTheAnimalAndItIgnoresTheResetTrapFor30Seconds()
         {
             HuntingTrap trap = Trap("pf_trap_net", 205, 200, 100f);
