@@ -336,7 +336,7 @@ namespace ValheimPathfinder.Hunting
             for (int i = 0; i < count; i++)
             {
                 float yaw = Rand(rng, 0, 360);
-                float pitch = sp.TraceWord == "feathers" ? 80 + Rand(rng, -8, 8) : 80 + Rand(rng, -8, 8);
+                float pitch = 80 + Rand(rng, -8, 8);
                 // A pitch near 80° tips the capsule's axis close to horizontal.
                 Quaternion rot = Quaternion.Euler(0, yaw, 0) * Quaternion.Euler(pitch, 0, 0);
                 // The offset is along the strand's own yaw, so strands fan outward from the
