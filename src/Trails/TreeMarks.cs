@@ -134,9 +134,9 @@ namespace ValheimPathfinder.Trails
             {
                 // Checked at most every 3 s because FirstCarried walks the whole inventory.
                 s_nextTipCheck = Time.time + 3f;
-                if (!player.HaveSeenTutorial("pf_tip_marking")
-                    && FirstCarried(player, out int m) != null)
-                    RavenTips.Show("pf_tip_marking");
+                if (!player.HaveSeenTutorial(RavenTips.Marking)
+                    && FirstCarried(player, out _) != null)
+                    RavenTips.Show(RavenTips.Marking);
             }
 
             if (typing || BlockedByUi(player)) return;

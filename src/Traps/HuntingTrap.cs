@@ -65,7 +65,7 @@ namespace ValheimPathfinder.Traps
                 var transforms = m_armedGroup.GetComponentsInChildren<Transform>(true);
                 for (int i = 0; i < transforms.Length; i++)
                 {
-                    if (transforms[i].name == "pf_bait")
+                    if (transforms[i].name == TrapModels.BaitName)
                         m_baitVisuals.Add(transforms[i].gameObject);
                 }
             }

@@ -157,7 +157,7 @@ internal static class TrapModels
         Cyl(p.Armed, new Vector3(0f, 0.15f, 0f), 0.006f, 1.4f, Rope, new Vector3(0f, 0f, 90f));
         Spear(p.Armed, new Vector3(-0.7f, 0.6f, -0.4f), Vector3.zero);
         // spear released
-        Spear(p.Sprung, new Vector3(-0.1f, 0.6f, 0.1f), new Vector3(0f, 0f, 0f));
+        Spear(p.Sprung, new Vector3(-0.1f, 0.6f, 0.1f), Vector3.zero);
     }
 
     /// A net on the ground that snaps up into a tree.
