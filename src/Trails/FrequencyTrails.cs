@@ -42,7 +42,7 @@ namespace ValheimPathfinder.Trails
             double now = GameTime.NowSeconds;
             double decay = PfConfig.TrailDecayDays.Value * GameTime.DayLength;
 
-            long key = Key(pos, out Vector2Int unused);
+            long key = Key(pos, out _);
             if (!s_cells.TryGetValue(key, out Cell c))
                 s_cells[key] = c = new Cell();
             // Done cells are never counted again and never pruned.
@@ -114,7 +114,7 @@ namespace ValheimPathfinder.Trails
             if (!m_nview.IsValid() || !m_nview.IsOwner() || m_character.IsDead()) return;
             if (!m_character.IsOnGround() || m_character.IsSwimming() || m_character.InInterior()) return;
 
-            long key = FrequencyTrails.Key(transform.position, out Vector2Int unused);
+            long key = FrequencyTrails.Key(transform.position, out _);
             // Steps are reported only on entering a new cell, so an animal standing still counts
             // once.
             if (key == m_lastCell) return;
