@@ -60,36 +60,36 @@ internal class ClueObject : MonoBehaviour, Hoverable, Interactable
     /// </summary>
     public static float VisibleDays(ClueKind kind, float skill)
     {
-        float min, fresh, legend;
+        float min, max, legend;
         switch (kind)
         {
             case ClueKind.Fur:
                 min = PfConfig.FurDaysMin.Value;
-                fresh = PfConfig.FurDaysMax.Value;
+                max = PfConfig.FurDaysMax.Value;
                 legend = PfConfig.FurDaysLegend.Value;
                 break;
             case ClueKind.Scat:
                 min = PfConfig.ScatDaysMin.Value;
-                fresh = PfConfig.ScatDaysMax.Value;
+                max = PfConfig.ScatDaysMax.Value;
                 legend = PfConfig.ScatDaysLegend.Value;
                 break;
             default:
                 min = PfConfig.FootprintDaysMin.Value;
-                fresh = PfConfig.FootprintDaysMax.Value;
+                max = PfConfig.FootprintDaysMax.Value;
                 legend = PfConfig.FootprintDaysLegend.Value;
                 break;
         }
         // Held at a minimum of 1 so the divisions below never divide by zero.
         float master = Mathf.Max(PfConfig.MasterSkill.Value, 1f);
-        // Up to master, the horizon grows linearly from min to fresh. For example, min 1, fresh 3,
+        // Up to master, the horizon grows linearly from min to max. For example, min 1, max 3,
         // master 50 and skill 25 give 2 days.
-        if (skill <= master) { return Mathf.Lerp(min, fresh, Mathf.Clamp01(skill / master)); }
-        // There is no legend range when master is 100 or legend does not exceed fresh.
-        if (master >= 100f || legend <= fresh) { return fresh; }
+        if (skill <= master) { return Mathf.Lerp(min, max, Mathf.Clamp01(skill / master)); }
+        // There is no legend range when master is 100 or legend does not exceed max.
+        if (master >= 100f || legend <= max) { return max; }
         float t = Mathf.Clamp01((skill - master) / (100f - master));
-        // Above master it grows geometrically. For example, fresh 3, legend 12, master 50 and
+        // Above master it grows geometrically. For example, max 3, legend 12, master 50 and
         // skill 75 give t = 0.5 and 3 × 2 = 6 days.
-        return fresh * Mathf.Pow(legend / fresh, t);
+        return max * Mathf.Pow(legend / max, t);
     }
 
     private void Refresh()

@@ -40,15 +40,15 @@ namespace ValheimPathfinder.Roaming
                 Vector3 submerged = Search(centre, range, delegate(Vector3 p) { return Height(p) < WaterLevel - 0.5f; });
                 if (submerged == Vector3.zero)
                     return Vector3.zero;
-                Vector3 toIsland = centre - submerged;
-                toIsland.y = 0f;          // step horizontally only
-                float back = toIsland.magnitude;
-                toIsland.Normalize();
+                Vector3 toCentre = centre - submerged;
+                toCentre.y = 0f;          // step horizontally only
+                float back = toCentre.magnitude;
+                toCentre.Normalize();
                 // Steps of 2 m, stopping short of the centre. Water found 16 m out is tested at 0,
                 // 2, ..., 14 m.
                 for (float d = 0f; d < back; d += 2f)
                 {
-                    Vector3 p = submerged + toIsland * d;
+                    Vector3 p = submerged + toCentre * d;
                     float h = Height(p);
                     if (h > WaterLevel + 0.3f)
                         return new Vector3(p.x, h, p.z);

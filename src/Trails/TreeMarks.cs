@@ -268,8 +268,8 @@ namespace ValheimPathfinder.Trails
             {
                 // Targeting a marked stripe: take its row, and at the cap drop a
                 // stripe from another row to make room.
-                Stripe hitS = stripes[clicked];
-                row = hitS.Row;
+                Stripe clickedStripe = stripes[clicked];
+                row = clickedStripe.Row;
                 if (stripes.Count >= MaxStripes)
                 {
                     // The oldest stripe of another row is the one dropped.
@@ -285,14 +285,14 @@ namespace ValheimPathfinder.Trails
                         return Save(nview, stripes);
                     }
                     // Only the in-memory list changes here; if no slot is found below, nothing is
-                    // saved and the stored marks stay as they were. hitS was copied before the
-                    // removal, so shifted indices do not matter.
+                    // saved and the stored marks stay as they were. clickedStripe was copied before
+                    // the removal, so shifted indices do not matter.
                     stripes.RemoveAt(otherRow);
                 }
                 // The search starts from the clicked stripe's centre rather than the hit point, so
                 // the new stripe lines up with it.
-                Vector3 clickedWorldPos = root.TransformPoint(hitS.LocalPos);
-                Vector3 clickedWorldNormal = root.TransformDirection(hitS.LocalNormal).normalized;
+                Vector3 clickedWorldPos = root.TransformPoint(clickedStripe.LocalPos);
+                Vector3 clickedWorldNormal = root.TransformDirection(clickedStripe.LocalNormal).normalized;
                 // Offset sideways to the next free slot beside the clicked stripe (up to 4 tries).
                 if (!FindSlotRight(stripes, root, hit.collider, clickedWorldPos, clickedWorldNormal, viewRight, out point, out normal))
                     return false;
