@@ -179,12 +179,12 @@ namespace ValheimPathfinder.Core
             BaitBird = Synced(cfg, "5 - Traps", "BaitBird",
                         "Barley,Flax,CarrotSeeds,TurnipSeeds,OnionSeeds,Blueberries,Raspberry",
                 "Item prefab names that bait birds (chickens, hens).");
-                        MediumCreatures = Synced(cfg, "5 - Traps", "MediumCreatures",
-                                "Deer,Boar,Wolf,Asksvin",
-                        "Prefab names caught by medium traps.");
-                        LargeCreatures = Synced(cfg, "5 - Traps", "LargeCreatures",
-                                "Lox,Bjorn,Unbjorn",
-                        "Prefab names caught by large traps.");
+            MediumCreatures = Synced(cfg, "5 - Traps", "MediumCreatures",
+                        "Deer,Boar,Wolf,Asksvin",
+                "Prefab names caught by medium traps.");
+            LargeCreatures = Synced(cfg, "5 - Traps", "LargeCreatures",
+                        "Lox,Bjorn,Unbjorn",
+                "Prefab names caught by large traps.");
         }
 
         /// <summary>
